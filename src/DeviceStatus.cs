@@ -10,4 +10,16 @@ namespace GalteVio
         Hatali,         // Code 43 / error
         DevreDisi       // Disabled in Device Manager
     }
+
+    public static class DeviceStatusText
+    {
+        public static string Label(DeviceStatus status) => status switch
+        {
+            DeviceStatus.Calisiyor => "Çalışıyor",
+            DeviceStatus.SurucuEksik => "Sürücü eksik",
+            DeviceStatus.Hatali => "Hatalı",
+            DeviceStatus.DevreDisi => "Devre dışı",
+            _ => status.ToString()
+        };
+    }
 }

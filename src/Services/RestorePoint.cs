@@ -84,3 +84,10 @@ internal static class RestorePoint
         }
     }
 }
+
+public sealed class RestorePointInfo
+{
+    public int Sequence { get; set; }
+    public string Description { get; set; } = "";
+    public DateTime? Created { get; set; }
+}

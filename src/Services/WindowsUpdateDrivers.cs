@@ -81,7 +81,7 @@ internal static class WindowsUpdateDrivers
     {
         // Alternative property names are tried in order. The first readable one wins, and "" is
         // used when none exist.
-        item.HardwareId = TryStr(u, "DeviceID") ?? TryStr(u, "DeviceId") ?? "";
+        item.HardwareId = TryStr(u, "DriverHardwareID") ?? "";
         item.Provider = TryStr(u, "DriverProvider") ?? TryStr(u, "DriverManufacturer") ?? "";
 
         var model = TryStr(u, "DriverModel");
