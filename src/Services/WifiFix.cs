@@ -37,7 +37,12 @@ internal static class WifiFix
                     {
                         // A failed Enable is logged and the loop carries on with the other
                         // adapters.
-                        try { o.InvokeMethod("Enable", null); sb.AppendLine(name + " etkinleştirildi."); }
+                        try
+                        {
+                            // Enable reports failure (e.g. 5, access denied) through its return value.
+                            var rv = Convert.ToInt32(o.InvokeMethod("Enable", null) ?? -1);
+                            sb.AppendLine(rv == 0 ? name + " etkinleştirildi." : $"{name} etkinleştirilemedi (kod {rv}).");
+                        }
                         catch (Exception ex) { sb.AppendLine(name + " etkinleştirilemedi: " + ex.Message); }
                     }
                     else sb.AppendLine(name + " zaten etkin.");
