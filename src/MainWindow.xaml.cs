@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         return card;
     }
 
-    private UIElement DeviceRow(DeviceItem dd)
+    private UIElement DeviceRow(DeviceItem device)
     {
         var border = Card();
         border.Padding = new Thickness(12, 8, 12, 8);
@@ -223,18 +223,18 @@ public partial class MainWindow : Window
         g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
         g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 
-        var name = new System.Windows.Controls.TextBlock { Text = dd.Name, TextWrapping = TextWrapping.Wrap };
+        var name = new System.Windows.Controls.TextBlock { Text = device.Name, TextWrapping = TextWrapping.Wrap };
         name.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-        var status = new System.Windows.Controls.TextBlock { Text = DeviceStatusText.Label(dd.Status), FontWeight = FontWeights.SemiBold, Margin = new Thickness(12, 0, 16, 0) };
+        var status = new System.Windows.Controls.TextBlock { Text = DeviceStatusText.Label(device.Status), FontWeight = FontWeights.SemiBold, Margin = new Thickness(12, 0, 16, 0) };
         status.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-        status.Foreground = StatusBrush(dd.Status);
-        var vd = new System.Windows.Controls.TextBlock { Text = dd.VersionDateText, Foreground = (SolidColorBrush)FindResource("Mute") };
-        vd.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        status.Foreground = StatusBrush(device.Status);
+        var versionDate = new System.Windows.Controls.TextBlock { Text = device.VersionDateText, Foreground = (SolidColorBrush)FindResource("Mute") };
+        versionDate.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         System.Windows.Controls.Grid.SetColumn(status, 1);
-        System.Windows.Controls.Grid.SetColumn(vd, 2);
+        System.Windows.Controls.Grid.SetColumn(versionDate, 2);
         g.Children.Add(name);
         g.Children.Add(status);
-        g.Children.Add(vd);
+        g.Children.Add(versionDate);
         border.Child = g;
         return border;
     }
