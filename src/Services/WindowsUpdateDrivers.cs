@@ -65,7 +65,7 @@ internal static class WindowsUpdateDrivers
             var item = new DriverUpdateItem { ComUpdate = u };
 
             item.Title = (string)(u.Title ?? "Sürücü güncellemesi");
-            item.SizeBytes = (long)TryLong(u, "MaxDownloadSize");
+            item.SizeBytes = TryLong(u, "MaxDownloadSize");
             TryDriverFields(u, item);
             MatchDevice(item, devices);
             found.Add(item);
